@@ -69,15 +69,16 @@ namespace DSockBase
             m_oConnectionMgr = new ConnectionMgr();
             m_quRecv = new Queue();
             m_quSend = new Queue();            
-            // The listener is started after the threads, so the accept thread may call
-            // AcceptSocket before Start; the thread then fails instead of waiting.
             m_oTcpListener = new TcpListener(Dns.Resolve(strAddress).AddressList[select], iPort);
+            m_oTcpListener.Start();
             m_thRecv = new Thread(new ThreadStart(Recv));
             m_thSend = new Thread(new ThreadStart(Send));
             m_thAccept = new Thread(new ThreadStart(Accept));
             m_thKeep = new Thread(new ThreadStart(Keep));
             m_thCollect = new Thread(new ThreadStart(Collect));
             m_thCheck = new Thread(new ThreadStart(Check));
+            m_thCollect.IsBackground = true;
+            m_thCheck.IsBackground = true;
 
             m_thRecv.Start();
             m_thSend.Start();
@@ -85,7 +86,6 @@ namespace DSockBase
             m_thKeep.Start();
             m_thCollect.Start();
             m_thCheck.Start();
-            m_oTcpListener.Start();
         }
         private void Check()
         {
@@ -98,7 +98,8 @@ namespace DSockBase
         public void Release()
         {
             // Stopping the listener first unblocks AcceptSocket before that thread is aborted and
-            // joined; the collect and check threads are not stopped here.
+            // joined; the collect and check threads are background threads and end with the
+            // process.
             m_oTcpListener.Stop();
             m_thAccept.Abort();
             m_thAccept.Join();
