@@ -140,6 +140,18 @@ namespace Tests
         }
 
         [Fact]
+        public void RaisedMaxBufSizeKeepsLiveClient()
+        {
+            Socket oClient = Start();
+            m_oSockBase.MaxBufSize = 8192;
+            oClient.Send(Encoding.ASCII.GetBytes("one"));
+            Assert.True(Wait(() => Count("packet one") == 1));
+            oClient.Send(Encoding.ASCII.GetBytes("two"));
+            Assert.True(Wait(() => Count("packet two") == 1));
+            Assert.Equal(0, Count("disconnect"));
+        }
+
+        [Fact]
         public void EchoServerEchoesAndReleasesOnEnter()
         {
             int iPort = FreePort();

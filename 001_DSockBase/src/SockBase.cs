@@ -327,10 +327,9 @@ namespace DSockBase
                 Socket oSocket = oConnection.Socket;
                 byte[] aData = oConnection.RecvData;
                 AsyncCallback cbRecv = oConnection.RecvCallback;
-                // Uses the server's current MaxBufSize, not the buffer length; raising MaxBufSize
-                // after a connection was made exceeds its buffer, and BeginReceive then throws and
-                // the connection is closed.
-                oSocket.BeginReceive(aData, 0, m_iMaxBufSize, SocketFlags.None, cbRecv, oConnection);
+                // Receives up to the connection's own buffer length, made with the MaxBufSize in
+                // force when it was accepted, so a later MaxBufSize change leaves it working.
+                oSocket.BeginReceive(aData, 0, aData.Length, SocketFlags.None, cbRecv, oConnection);
             }
             catch(Exception)
             {
@@ -366,8 +365,7 @@ namespace DSockBase
                 return m_iMaxBufSize;
             }
             set {
-                // Applies only to connections accepted later, plus the receive count for all of
-                // them; see BeginRecv.
+                // Applies only to connections accepted later; see BeginRecv.
                 m_iMaxBufSize = value;
             }
         }
