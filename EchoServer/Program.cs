@@ -24,8 +24,16 @@ namespace EchoServer
 
         static void OnConnect(Connection oConnection)
         {
-            // Kept for OnDisconnect, which runs after the socket is closed.
-            oConnection.Object = oConnection.Socket.RemoteEndPoint;
+            // Kept for OnDisconnect, which runs after the socket is closed. A client that leaves at
+            // once may be closed already, and a throw here would end the accept thread.
+            try
+            {
+                oConnection.Object = oConnection.Socket.RemoteEndPoint;
+            }
+            catch(Exception)
+            {
+                return;
+            }
             m_oLog.WriteLog("{0} connected", oConnection.Object);
         }
 
