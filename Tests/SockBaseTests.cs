@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using DSockBase;
@@ -70,7 +71,7 @@ namespace Tests
                 delegate(Connection c) { m_lstEvents.Add("disconnect"); },
                 delegate(Connection c, byte[] a, int n) { m_lstEvents.Add("recv " + n); if( n > 0 ) c.AddPacket(a, n); },
                 delegate(Connection c, int n) { m_lstEvents.Add("send " + n); },
-                delegate(Connection c, byte[] a, int n) { m_lstEvents.Add("packet " + Encoding.ASCII.GetString(a, 0, n)); });
+                delegate(Connection c, byte[] a, int n) { m_lstEvents.Add("packet " + Encoding.ASCII.GetString(a, 0, n)); if( a[0] == '!' ) throw new Exception("packet handler"); });
             return Connect();
         }
 
@@ -99,6 +100,30 @@ namespace Tests
             oClient.Send(Encoding.ASCII.GetBytes("hello"));
             Assert.True(Wait(() => Count("packet hello") == 1));
             Assert.Equal(1, Count("recv 5"));
+
+            // A handler that throws loses its own packet only.
+            oClient.Send(Encoding.ASCII.GetBytes("!"));
+            Assert.True(Wait(() => Count("packet !") == 1));
+            oClient.Send(Encoding.ASCII.GetBytes("again"));
+            Assert.True(Wait(() => Count("packet again") == 1));
+        }
+
+        [Fact]
+        public void SendDataFromSeveralThreadsLosesNoPacket()
+        {
+            Socket oClient = Start();
+            m_oSockBase.KeepTime = 1;
+            ThreadStart tsSend = delegate { for( int i = 0; i < 20000; i++ ) m_oConnection.SendData(new byte[] { 1 }, 1); };
+            Thread thSend = new Thread(tsSend);
+            thSend.Start();
+            tsSend();
+            thSend.Join();
+            byte[] aData = new byte[4096];
+            for( int iOnes = 0; iOnes < 40000; )
+            {
+                int iSize = oClient.Receive(aData);
+                for( int i = 0; i < iSize; i++ ) if( aData[i] == 1 ) iOnes++;
+            }
         }
 
         [Fact]
@@ -122,8 +147,13 @@ namespace Tests
             Assert.Equal(new byte[] { 0, 0 }, aData);
         }
 
+        int ManagedConnections()
+        {
+            return ((ConnectionMgr)typeof(SockBase).GetField("m_oConnectionMgr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_oSockBase)).Count;
+        }
+
         [Fact]
-        public void CloseFromEitherSideDisconnectsOnce()
+        public void CloseFromEitherSideOrReleaseDisconnectsOnce()
         {
             Socket oClient = Start();
             oClient.Close();
@@ -137,6 +167,13 @@ namespace Tests
             Thread.Sleep(300);
             Assert.Equal(1, Count("disconnect"));
             Assert.False(m_oConnection.Alive);
+            Assert.Equal(0, ManagedConnections());
+
+            oClient = Connect();
+            m_oSockBase.Release();
+            Assert.Equal(1, Count("disconnect"));
+            Assert.Equal(0, ManagedConnections());
+            while( oClient.Receive(new byte[2]) > 0 ) { }
         }
 
         [Fact]

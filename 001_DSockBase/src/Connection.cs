@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.Collections;
+using System.Runtime.CompilerServices;
 
 namespace DSockBase
 {
@@ -54,13 +55,14 @@ namespace DSockBase
             m_oObject = null;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Close()
         {
             if( m_bAlive )
             {
-                // Cleared before the socket is closed and the disconnect handler runs, so a second
-                // Close from another thread or callback does nothing and the handler fires once
-                // per connection.
+                // Checked and cleared under the connection's lock before the socket is closed and
+                // the disconnect handler runs, so a second Close from another thread or callback
+                // does nothing and the handler fires once per connection.
                 m_bAlive = false;
                 if( m_oSocket != null )
                 {
@@ -101,9 +103,12 @@ namespace DSockBase
                 throw new ESendData();
             }            
             Packet oPacket = new Packet(this, iSize, aData);
-            // No lock is taken here, whereas AddPacket locks the queue; the sender thread dequeues
-            // from the same Queue concurrently.
-            m_quSend.Enqueue(oPacket);
+            // Locked as in AddPacket: the host, the keep-alive thread and the sender thread share
+            // this Queue.
+            lock(m_quSend.SyncRoot)
+            {
+                m_quSend.Enqueue(oPacket);
+            }
         }
 
         public bool Alive {

@@ -37,10 +37,10 @@ namespace DSockBase
         DLog.Log m_oLog = null;        
         public SockBase(string strAddress, int iPort, OnConnect dOnConnect, OnDisconnect dOnDisconnect, OnRecv dOnRecv, OnSend dOnSend, OnPacketProcess dOnPacketProcess)
         {
-            // With several addresses, only an exact textual match picks one; if none matches,
-            // select stays -1 and the listener construction below throws.
+            // With several addresses, an exact textual match picks one; if none matches, the first
+            // is used, as with a single address.
             int len = Dns.Resolve(strAddress).AddressList.Length;
-            int select = -1;
+            int select = 0;
             if(len > 1)
             {
                 for(int i = 0; i < len; ++i)
@@ -98,8 +98,8 @@ namespace DSockBase
         public void Release()
         {
             // Stopping the listener first unblocks AcceptSocket before that thread is aborted and
-            // joined; the collect and check threads are background threads and end with the
-            // process.
+            // joined; live connections are then closed and the collect thread stopped. The check
+            // thread is a background thread and ends with the process.
             m_oTcpListener.Stop();
             m_thAccept.Abort();
             m_thAccept.Join();
@@ -109,6 +109,17 @@ namespace DSockBase
             m_thRecv.Join();
             m_thSend.Abort();
             m_thSend.Join();
+            m_thCollect.Abort();
+            m_thCollect.Join();
+            ArrayList oConnections = null;
+            lock(m_oConnectionMgr.Connections.SyncRoot)
+            {
+                oConnections = (ArrayList)m_oConnectionMgr.Connections.Clone();
+            }
+            foreach(Connection oConnection in oConnections)
+            {
+                m_oConnectionMgr.RemoveConnection(oConnection);
+            }
         }
         private void Recv()
         {
@@ -118,8 +129,11 @@ namespace DSockBase
                 try
                 {
                     // Polls instead of waiting: Dequeue throws on an empty queue, and the 1 ms
-                    // sleep keeps the loop from spinning.
-                    oPacket = (Packet)m_quRecv.Dequeue();
+                    // sleep keeps the loop from spinning. Locked as in AddPacket.
+                    lock(m_quRecv.SyncRoot)
+                    {
+                        oPacket = (Packet)m_quRecv.Dequeue();
+                    }
                 }
                 catch(InvalidOperationException)
                 {
@@ -143,10 +157,8 @@ namespace DSockBase
                 }
                 catch(Exception ex)
                 {
+                    // The packet is dropped and the thread goes on with the next one.
                     m_oLog.WriteLog("{0}", ex.ToString());
-                    // Any handler exception ends the processing thread, so later packets are not
-                    // processed.
-                    throw new EPacketProcess();
                 }
             }
         }
@@ -157,7 +169,10 @@ namespace DSockBase
                 Packet oPacket = null;
                 try
                 {
-                    oPacket = (Packet)m_quSend.Dequeue();
+                    lock(m_quSend.SyncRoot)
+                    {
+                        oPacket = (Packet)m_quSend.Dequeue();
+                    }
                 }
                 catch(InvalidOperationException)
                 {
@@ -200,7 +215,7 @@ namespace DSockBase
 
                 // Send and receive queues are passed in the order the constructor expects, quSend
                 // first.
-                Connection oConnection = new Connection(oSocket, cbRecv, cbSend, m_quSend, m_quRecv, m_dOnDisconnect, m_iMaxBufSize);
+                Connection oConnection = new Connection(oSocket, cbRecv, cbSend, m_quSend, m_quRecv, new OnDisconnect(Disconnect), m_iMaxBufSize);
                 m_oConnectionMgr.AddConnection(oConnection);
                 // Receiving starts before OnConnect fires, so OnRecv can run before the host has
                 // seen the connection.
@@ -208,6 +223,13 @@ namespace DSockBase
                 m_dOnConnect(oConnection);
             }
             throw new EAccept();
+        }
+
+        private void Disconnect(Connection oConnection)
+        {
+            // A closed connection leaves the manager before the host hears of it.
+            m_oConnectionMgr.RemoveConnection(oConnection);
+            m_dOnDisconnect(oConnection);
         }
 
         private void Keep()
