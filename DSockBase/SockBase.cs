@@ -45,8 +45,8 @@ namespace DSockBase
             {
                 for(int i = 0; i < len; ++i)
                 {
-                    string s = Dns.Resolve(strAddress).AddressList[i].ToString();
-                    if(String.Compare(s, strAddress) == 0)
+                    string strResolved = Dns.Resolve(strAddress).AddressList[i].ToString();
+                    if(String.Compare(strResolved, strAddress) == 0)
                     {
                         select = i;
                         break;

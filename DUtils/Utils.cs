@@ -12,22 +12,22 @@ namespace DUtils
             byte[] aData = new byte[sLength];
             // A negative sLength throws before this point. Encoding.Default differs between
             // machines, so bytes written on one may decode differently on another.
-            byte[] temp = System.Text.Encoding.Default.GetBytes(strData.ToCharArray(0, strData.Length));
+            byte[] aEncoded = System.Text.Encoding.Default.GetBytes(strData.ToCharArray(0, strData.Length));
 
-            if (temp.Length > aData.Length)
+            if (aEncoded.Length > aData.Length)
             {
                 // Truncation is byte-wise, so a multi-byte character can be split at the buffer
                 // end.
                 for (int i = 0; i < aData.Length; i++)
                 {
-                    aData[i] = temp[i];
+                    aData[i] = aEncoded[i];
                 }
             }
             else
             {
                 // The bytes left over after the copied text stay zero, and ByteArrayToString stops
                 // at the first of them.
-                temp.CopyTo(aData, 0);
+                aEncoded.CopyTo(aData, 0);
             }
 
             return aData;
@@ -48,11 +48,11 @@ namespace DUtils
             }
 
             // With no zero byte, nIndex stays aData.Length and the whole buffer is decoded.
-            byte[] temp = new byte[nIndex];
+            byte[] aText = new byte[nIndex];
 
-            Array.Copy(aData, 0, temp, 0, nIndex);
+            Array.Copy(aData, 0, aText, 0, nIndex);
 
-            string strRet = System.Text.Encoding.Default.GetString(temp);
+            string strRet = System.Text.Encoding.Default.GetString(aText);
             return strRet;
         }
 
